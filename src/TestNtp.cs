@@ -1,0 +1,57 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace LormeRo
+{
+    /// <summary>
+    /// Checks that an NTP server answers on UDP port 123. The time in the reply is not read.
+    /// </summary>
+    public class TestNtp : BaseTest
+    {
+        public override string Name => "NTP Time Server accessibility test";
+
+        public TestNtp(int index) : base(index)
+        {
+
+        }
+
+        public override bool Run()
+        {
+            try
+            {
+                UpdateStatus(1, "Accessing <pool.ntp.org>");
+
+                // Only the first address is used. An IPv6 first entry would not match the
+                // InterNetwork socket below and would throw.
+                IPEndPoint endpoint = new IPEndPoint(Dns.GetHostEntry("pool.ntp.org").AddressList[0], 123);
+                byte[] msg = new byte[48];
+
+                // 0x1B means LI 0, version 3, mode 3 (client). The other 47 bytes are zero.
+                msg[0] = 0x1B;
+
+                using (Socket withSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    withSocket.Connect(endpoint);
+                    // Without the 5-second limit, Receive would block forever when UDP is
+                    // filtered. A timeout throws SocketException.
+                    withSocket.ReceiveTimeout = 5000;
+                    withSocket.Send(msg);
+                    withSocket.Receive(msg);
+                    withSocket.Close();
+                }
+
+                UpdateStatus(2, "OK: pool.ntp.org");
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus(3, string.Format("Error: pool.ntp.org -> [{0}] {1}", ex.GetType().Name, ex.Message));
+            }
+
+            return false;
+        }
+
+    }
+}
