@@ -2,7 +2,7 @@
 # Starts the stand-ins for the alarm cloud in the background (see the README) and waits until
 # each answers: the HTTPS services and the gateways (cloud/), NTP (Debian's chrony) and the VPN
 # gateway (Debian's openvpn). Points the cloud's host names at them through /etc/hosts and makes
-# Mono trust the stand-ins' test CA. `stubs/start.sh stop` stops them.
+# Mono trust the stand-ins' test CA. Registers the stand-in mail application. `stubs/start.sh stop` stops them.
 # A gateway's events or commands ports can be set: EVENTS_A=110 stubs/start.sh leaves 505 closed.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -30,6 +30,15 @@ $NTP pool.ntp.org
 HOSTS
 
 cert-sync --quiet --user "$here/cloud/ca.crt"
+
+# The stand-in mail application as this desktop's mailto: handler, and the shim that gets a
+# mailto: URL from the program's mono process to xdg-open (see mail/mailto-shim.c).
+apps=${XDG_DATA_HOME:-$HOME/.local/share}/applications
+mkdir -p "$apps"
+printf '[Desktop Entry]\nType=Application\nName=LormeRo stand-in mail application\nExec=%s %%u\nMimeType=x-scheme-handler/mailto;\nNoDisplay=true\n' \
+    "$here/mail/mail.sh" > "$apps/lormero-mail.desktop"
+xdg-mime default lormero-mail.desktop x-scheme-handler/mailto
+gcc -shared -fPIC -O2 -o "$here/mail/mailto-shim.so" "$here/mail/mailto-shim.c" -ldl
 
 dotnet build -v q -nologo "$here/cloud/LormeRoCloud.csproj" > "$run/build.log" || { cat "$run/build.log"; exit 1; }
 (cd "$here/cloud" && exec dotnet bin/LormeRoCloud.dll "$HTTPS" \
