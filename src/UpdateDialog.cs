@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace LormeRo
@@ -22,18 +23,26 @@ namespace LormeRo
             InitializeComponent();
         }
 
-        private async void UpdateDialog_Shown(object sender, EventArgs e)
+        private void UpdateDialog_Shown(object sender, EventArgs e)
+        {
+            new Thread(this.CheckForUpdate) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// Runs on its own thread, so the dialog is drawn while the server is asked.
+        /// </summary>
+        private void CheckForUpdate()
         {
             try
             {
                 using (var wc = new WebClient())
                 {
-                    var latest = Version.Parse((await wc.DownloadStringTaskAsync(VERSION_URL)).Trim());
+                    var latest = Version.Parse(wc.DownloadString(VERSION_URL).Trim());
 
                     if (latest > Assembly.GetExecutingAssembly().GetName().Version)
                     {
                         var tempExe = Path.Combine(Path.GetTempPath(), "LormeRo.update.exe");
-                        await wc.DownloadFileTaskAsync(DOWNLOAD_URL, tempExe);
+                        wc.DownloadFile(DOWNLOAD_URL, tempExe);
 
                         Process.Start(tempExe, $"--update \"{Program.ExePath}\"");
                         Environment.Exit(0);
@@ -43,7 +52,7 @@ namespace LormeRo
             catch
             {}
 
-            this.Close();
+            this.BeginInvoke(new MethodInvoker(this.Close));
         }
     }
 }
