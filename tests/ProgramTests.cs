@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace LormeRo.Tests
+{
+    /// <summary>The program's jobs as a user runs them, against the stand-ins.</summary>
+    public class ProgramTests
+    {
+        [Fact]
+        public void StartShowsTheAboutBoxThenTheMainWindowWithTheReportDisabled()
+        {
+            using (var program = new ProgramHarness())
+            {
+                var about = program.NextDialog();
+                Assert.Contains("TALMENEX Connectivity Test", about);
+                Assert.Contains("Version " + typeof(MainForm).Assembly.GetName().Version, about);
+                Assert.False(program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnMailReport").Enabled));
+
+                program.Click("toolBtnAbout");
+                Assert.Contains("TALMENEX Connectivity Test", program.NextDialog());
+            }
+        }
+
+        [Theory]
+        [InlineData("toolBtnIntrusionPlay", 9)]
+        [InlineData("toolBtnFirePlay", 8)]
+        public void RunEndsWithSuccessAndEveryRowOk(string button, int rows)
+        {
+            using (var program = new ProgramHarness())
+            {
+                program.NextDialog();
+                program.Click(button);
+
+                Assert.Equal("Connectivity test completed with SUCCESS.", program.NextDialog());
+                var results = program.Rows();
+                Assert.Equal(rows, results.Count);
+                Assert.All(results, r => Assert.Equal(BaseTest.ACTION_OK, r.Icon));
+                Assert.True(program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnMailReport").Enabled));
+            }
+        }
+
+        [Fact]
+        public void AbortStopsTheRunAfterTheCurrentCheck()
+        {
+            using (var program = new ProgramHarness())
+            {
+                program.NextDialog();
+                program.Click("toolBtnFirePlay");
+                Assert.Equal("Abort FIRE Cloud connectivity running tests", program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnFirePlay").Text));
+                while (!program.Field<bool>("Running"))
+                {
+                    Thread.Sleep(10);
+                }
+                program.Click("toolBtnFirePlay");
+
+                Assert.Equal("Connectivity test aborted.", program.NextDialog());
+                Assert.Contains(program.Rows(), r => r.Icon == BaseTest.ACTION_STOPPED);
+                Assert.Equal("Start FIRE connectivity tests", program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnFirePlay").Text));
+                Assert.False(program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnMailReport").Enabled));
+            }
+        }
+
+        [Fact]
+        public void ReportOfACompletedRunReachesTheMailApplication()
+        {
+            var mail = Environment.GetEnvironmentVariable("LORMERO_MAIL") ?? "/tmp/lormero-mail.txt";
+            File.Delete(mail);
+            using (var program = new ProgramHarness())
+            {
+                program.NextDialog();
+                program.Click("toolBtnFirePlay");
+                program.NextDialog();
+                program.Click("toolBtnMailReport");
+
+                for (var i = 0; i < 100 && !File.Exists(mail); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                var message = File.ReadAllText(mail);
+                Assert.StartsWith("To: account@alarmservice.example\nSubject: Connectivity test report\n", message);
+                Assert.Contains("TALMENEX FIRE Cloud Connectivity Test Report", message);
+                Assert.All(program.Rows(), r => Assert.Contains(r.Test + ": " + r.Result, message));
+            }
+        }
+
+        [Fact]
+        public void CloseCleansUpTheVpnFolder()
+        {
+            var vpnFolder = Path.Combine(Path.GetTempPath(), "LormeRo");
+            using (var program = new ProgramHarness())
+            {
+                program.NextDialog();
+                Assert.True(Directory.Exists(vpnFolder));
+            }
+            Assert.False(Directory.Exists(vpnFolder));
+        }
+    }
+}
