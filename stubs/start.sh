@@ -9,7 +9,11 @@ here=$(cd "$(dirname "$0")" && pwd)
 run=/tmp/lormero-stubs
 HTTPS=127.0.0.11 GATEWAY_A=127.0.0.12 GATEWAY_B=127.0.0.13 VPN=127.0.0.14 NTP=127.0.0.15
 
-for pid in "$run"/*.pid; do [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true; done
+for pid in "$run"/*.pid; do
+    [ -f "$pid" ] || continue
+    kill "$(cat "$pid")" 2>/dev/null || continue
+    while kill -0 "$(cat "$pid")" 2>/dev/null; do sleep 0.1; done
+done
 rm -rf "$run"
 [ "$1" = stop ] && exit 0
 mkdir -p "$run"
@@ -61,10 +65,14 @@ openvpn --mode server --tls-server --proto tcp-server --local "$VPN" --port 444 
     --dh none --tmp-dir "$run" --script-security 2 --auth-user-pass-verify /bin/false via-file \
     > "$run/openvpn.log" 2>&1 & echo $! > "$run/openvpn.pid"
 
-# Listening sockets, as /proc/net shows them: address:port in hex.
-listening() { grep -qi "$(printf '%02X%02X%02X%02X:%04X' $(echo "${2//./ }" | awk '{print $4, $3, $2, $1}') "$3")" "/proc/net/$1"; }
+# Listening sockets, as /proc/net shows them: address:port in hex, no peer, state listening.
+listening() {
+    local state; [ "$1" = tcp ] && state=0A || state=07
+    grep -qi "$(printf '%02X%02X%02X%02X:%04X 00000000:0000 %s' $(echo "${2//./ }" | awk '{print $4, $3, $2, $1}') "$3" $state)" "/proc/net/$1"
+}
 for i in $(seq 100); do
-    if listening tcp "$HTTPS" 443 && listening tcp "$GATEWAY_B" 143 && listening udp "$NTP" 123 && listening tcp "$VPN" 444; then
+    # The cloud opens its gateways' ports before 443.
+    if listening tcp "$HTTPS" 443 && listening udp "$NTP" 123 && listening tcp "$VPN" 444; then
         exit 0
     fi
     sleep 0.3

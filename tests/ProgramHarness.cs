@@ -23,7 +23,8 @@ namespace LormeRo.Tests
         private const BindingFlags PRIVATE = BindingFlags.Instance | BindingFlags.NonPublic;
 
         private readonly Thread thread;
-        private readonly System.Threading.Timer closer;
+        private readonly Thread closer;
+        private volatile bool closing;
         private readonly HashSet<Form> closed = new HashSet<Form>();
         private readonly BlockingCollection<string> dialogs = new BlockingCollection<string>();
 
@@ -39,7 +40,15 @@ namespace LormeRo.Tests
             });
             this.thread.SetApartmentState(ApartmentState.STA);
             this.thread.Start();
-            this.closer = new System.Threading.Timer(_ => this.CloseDialogs(), null, 100, 100);
+            this.closer = new Thread(() =>
+            {
+                while (!this.closing)
+                {
+                    this.CloseDialogs();
+                    Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            this.closer.Start();
         }
 
         /// <summary>What the next dialog said: a message box's text, or the texts of a form's controls.</summary>
@@ -96,8 +105,14 @@ namespace LormeRo.Tests
 
         public void Dispose()
         {
-            this.closer.Dispose();
-            this.Form?.Invoke(new Action(this.Form.Close));
+            this.closing = true;
+            this.closer.Join();
+            // A close that comes while a dialog's modal loop still unwinds is not taken: ask again.
+            while (this.Form.IsHandleCreated)
+            {
+                this.Form.BeginInvoke(new Action(this.Form.Close));
+                this.thread.Join(1000);
+            }
             this.thread.Join();
         }
 
