@@ -34,7 +34,8 @@ namespace LormeRo.Tests
         {
             this.thread = new Thread(() =>
             {
-                // Program.Main's normal start (Program.ExePath needs the program's own process).
+                // Program.Main's normal start. Main itself reads the entry assembly, which only the
+                // program's own process has (the self-update test starts that process).
                 new UpdateDialog().ShowDialog();
                 Application.Run(new MainForm());
             });

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace LormeRo.Tests
@@ -17,10 +17,18 @@ namespace LormeRo.Tests
                 var about = program.NextDialog();
                 Assert.Contains("TALMENEX Connectivity Test", about);
                 Assert.Contains("Version " + typeof(MainForm).Assembly.GetName().Version, about);
-                Assert.False(program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnMailReport").Enabled));
+                Assert.False(program.OnUi(() => program.Field<ToolStripItem>("toolBtnMailReport").Enabled));
+            }
+        }
 
+        [Fact]
+        public void AboutButtonShowsTheAboutBox()
+        {
+            using (var program = new ProgramHarness())
+            {
+                program.NextDialog();
                 program.Click("toolBtnAbout");
-                Assert.Contains("TALMENEX Connectivity Test", program.NextDialog());
+                Assert.Contains("Version " + typeof(MainForm).Assembly.GetName().Version, program.NextDialog());
             }
         }
 
@@ -38,7 +46,7 @@ namespace LormeRo.Tests
                 var results = program.Rows();
                 Assert.Equal(rows, results.Count);
                 Assert.All(results, r => Assert.Equal(BaseTest.ACTION_OK, r.Icon));
-                Assert.True(program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnMailReport").Enabled));
+                Assert.True(program.OnUi(() => program.Field<ToolStripItem>("toolBtnMailReport").Enabled));
             }
         }
 
@@ -49,7 +57,7 @@ namespace LormeRo.Tests
             {
                 program.NextDialog();
                 program.Click("toolBtnFirePlay");
-                Assert.Equal("Abort FIRE Cloud connectivity running tests", program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnFirePlay").Text));
+                Assert.Equal("Abort FIRE Cloud connectivity running tests", program.OnUi(() => program.Field<ToolStripItem>("toolBtnFirePlay").Text));
                 while (!program.Field<bool>("Running"))
                 {
                     Thread.Sleep(10);
@@ -58,8 +66,8 @@ namespace LormeRo.Tests
 
                 Assert.Equal("Connectivity test aborted.", program.NextDialog());
                 Assert.Contains(program.Rows(), r => r.Icon == BaseTest.ACTION_STOPPED);
-                Assert.Equal("Start FIRE connectivity tests", program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnFirePlay").Text));
-                Assert.False(program.OnUi(() => program.Field<System.Windows.Forms.ToolStripItem>("toolBtnMailReport").Enabled));
+                Assert.Equal("Start FIRE connectivity tests", program.OnUi(() => program.Field<ToolStripItem>("toolBtnFirePlay").Text));
+                Assert.False(program.OnUi(() => program.Field<ToolStripItem>("toolBtnMailReport").Enabled));
             }
         }
 
