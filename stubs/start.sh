@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the stand-ins for the alarm cloud in the background (see the README) and waits until
 # each answers: the HTTPS services and the gateways (cloud/), NTP (Debian's chrony) and the VPN
-# gateway (Debian's openvpn). Points the cloud's host names at them through /etc/hosts and makes
-# Mono trust the stand-ins' test CA. Registers the stand-in mail application. `stubs/start.sh stop` stops them.
+# gateway (Debian's openvpn). Points the cloud's host names at them through /etc/hosts, makes
+# Mono trust the stand-ins' test CA and registers the stand-in mail application.
+# `stubs/start.sh stop` stops them.
 # A gateway's events or commands ports can be set: EVENTS_A=110 stubs/start.sh leaves 505 closed.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
