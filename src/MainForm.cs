@@ -78,14 +78,17 @@ namespace LormeRo
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // Both lists are cleaned up whatever context was last run.
+            // Both lists are cleaned up whatever context was last run. A check still running
+            // no longer reports to the closed form.
             foreach( var t in this.IntrusionTests )
             {
+                t.OnStatusUpdate -= this.Test_OnStatusUpdate;
                 t.Cleanup();
             }
 
             foreach( var t in this.FireTests )
             {
+                t.OnStatusUpdate -= this.Test_OnStatusUpdate;
                 t.Cleanup();
             }
         }
@@ -123,7 +126,11 @@ namespace LormeRo
 
                 this.toolBtnMailReport.Enabled = false;
 
-                this.TestThread = new Thread(this.Test);
+                // Set here, not only on the worker thread, so a second click before the worker
+                // runs aborts instead of starting another run. A background thread lets the
+                // process end when the window closes during a run.
+                this.Running = true;
+                this.TestThread = new Thread(this.Test) { IsBackground = true };
                 this.TestThread.Start();
 
                 return;
@@ -144,7 +151,8 @@ namespace LormeRo
 
                 this.toolBtnMailReport.Enabled = false;
 
-                this.TestThread = new Thread(this.Test);
+                this.Running = true;
+                this.TestThread = new Thread(this.Test) { IsBackground = true };
                 this.TestThread.Start();
 
                 return;
@@ -165,7 +173,11 @@ namespace LormeRo
         {
             if(this.InvokeRequired)
             {
-                this.Invoke(new StoppedDelegate(this.Stopped));
+                // Once the window has closed there is nothing left to update.
+                if(this.IsHandleCreated)
+                {
+                    this.Invoke(new StoppedDelegate(this.Stopped));
+                }
                 return;
             }
 

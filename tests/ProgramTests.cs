@@ -105,5 +105,31 @@ namespace LormeRo.Tests
             }
             Assert.False(Directory.Exists(vpnFolder));
         }
+
+        [Fact]
+        public void CloseDuringARunNeitherWaitsForItNorLetsItReachTheClosedForm()
+        {
+            using (var program = new ProgramHarness())
+            {
+                program.NextDialog();
+                var run = program.OnUi(() =>
+                {
+                    program.Click("toolBtnFirePlay");
+                    return program.Field<Thread>("TestThread");
+                });
+                // Program.Main returns when the window closes, and the process ends unless a
+                // foreground thread still runs.
+                Assert.True(run.IsBackground);
+                while (program.Rows().Count == 0)
+                {
+                    Thread.Sleep(10);
+                }
+                program.OnUi(() => { program.Form.Close(); return true; });
+
+                // The checks go on after the close and end the run. A call on the closed form
+                // would throw on the run's thread before that (which ends the program's process).
+                Assert.StartsWith("Connectivity test completed", program.NextDialog(20));
+            }
+        }
     }
 }
