@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 // ReSharper disable HeuristicUnreachableCode
 
@@ -117,6 +118,20 @@ namespace LormeRo
             {
                 return b.ToString();
             }
+        }
+
+        /// <summary>
+        /// Reads until count bytes have arrived or the stream ends, since a reply can come split
+        /// across TCP segments. Returns the number of bytes read.
+        /// </summary>
+        public static int ReadAll(Stream stream, byte[] buffer, int count)
+        {
+            int len = 0, n;
+            while(len < count && (n = stream.Read(buffer, len, count - len)) > 0)
+            {
+                len += n;
+            }
+            return len;
         }
 
     }

@@ -156,10 +156,10 @@ namespace LormeRo
                             UpdateStatus(1, string.Format("Reading reply from port {0}", port));
 
                             // Read message ver
-                            int len = st.Read(replyBuffer, 0, 4);
+                            int len = ReadAll(st, replyBuffer, 4);
 
-                            // A single Read may return fewer bytes than a valid reply, and that is
-                            // treated as a failure.
+                            // Fewer bytes mean the server closed the connection before a whole
+                            // header arrived.
                             if (len < 4)
                             {
                                 throw new Exception(string.Format("Invalid response (len < 4 [{0}])", len));
@@ -183,7 +183,7 @@ namespace LormeRo
 
                             reply = new byte[plen];
 
-                            len = st.Read(reply, 0, plen);
+                            len = ReadAll(st, reply, plen);
 
                             if (len != plen)
                             {

@@ -178,11 +178,10 @@ namespace LormeRo
                             UpdateStatus(1, string.Format("Reading reply from port {0}", port));
 
                             // Read message ver
-                            int len = st.Read(replyBuffer, 0, 4);
+                            int len = ReadAll(st, replyBuffer, 4);
 
-                            // A single Read can return fewer bytes than asked for, even on a valid
-                            // reply split across TCP segments. Here that is reported as an invalid
-                            // response rather than read again.
+                            // ReadAll reads again while a reply comes split across TCP segments, so
+                            // fewer bytes mean the server closed the connection first.
                             if (len < 4)
                             {
                                 throw new Exception(string.Format("Invalid response (len < 4 [{0}])", len));
@@ -208,8 +207,8 @@ namespace LormeRo
 
                             reply = new byte[plen];
 
-                            // Like the header read, a short read here counts as a failure.
-                            len = st.Read(reply, 0, plen);
+                            // Like the header read, a connection closed early counts as a failure.
+                            len = ReadAll(st, reply, plen);
 
                             if (len != plen)
                             {

@@ -76,7 +76,7 @@ namespace LormeRo
                             UpdateStatus(1, string.Format("Reading reply from port {0}", port));
 
                             // Read message ver
-                            int len = st.Read(replyBuffer, 0, 4);
+                            int len = ReadAll(st, replyBuffer, 4);
 
                             if (len < 4)
                             {
@@ -100,7 +100,7 @@ namespace LormeRo
 
                             reply = new byte[plen];
 
-                            len = st.Read(reply, 0, plen);
+                            len = ReadAll(st, reply, plen);
 
                             if (len != plen)
                             {
