@@ -137,6 +137,9 @@ namespace LormeRo
             {
                 UpdateStatus(1, "Accessing <vpn.gateway.example>");
 
+                // A log left by an earlier run must not be read as this run's.
+                File.Delete(Path.Combine(TempPath, "openvpn.log"));
+
                 // Relative paths in the arguments, including the log, resolve against
                 // WorkingDirectory. At most one retry with a 5-second timeout keeps the run under
                 // the 20-second wait.
@@ -155,13 +158,12 @@ namespace LormeRo
                     // wait max 20s
                     if (!p.WaitForExit(20000))
                     {
-                        // The process is left running when the wait times out.
+                        p.Kill();
                         throw new Exception("VPN subprocess is not responding on this PC");
                     }
                 }
 
-                // The log comes from --log. If a log from an earlier run is left behind, it can be
-                // read instead.
+                // The log comes from --log. A client that wrote none fails the read below.
                 string response = File.ReadAllText(Path.Combine(TempPath, "openvpn.log"));
 
                 // The test passes only when the log shows a rejected login from the gateway's
