@@ -44,9 +44,20 @@ namespace LormeRo
         private static void SelfUpdate(string originalExe)
         {
             // Aspetto 1.5 secondi che il programma finisca di chiudersi
-            Thread.Sleep(1500);
+            // The wait is repeated while its file is still in use, up to ten times.
+            for (int attempt = 1; ; attempt++)
+            {
+                Thread.Sleep(1500);
 
-            File.Copy(ExePath, originalExe, true);
+                try
+                {
+                    File.Copy(ExePath, originalExe, true);
+                    break;
+                }
+                catch (IOException) when (attempt < 10)
+                {
+                }
+            }
 
             Process.Start(originalExe, $"--clean \"{ExePath}\"");
         }
