@@ -219,7 +219,7 @@ namespace LormeRo
 
             foreach( var t in tests )
             {
-                var e=new ListViewItem(new [] { "", t.Name, "" }, 0);
+                var e=new ListViewItem(new [] { "", t.Name, "" }, BaseTest.ACTION_STOPPED);
                 this.lvSteps.Items.Add(e);
             }
 

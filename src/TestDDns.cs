@@ -20,7 +20,7 @@ namespace LormeRo
         {
             try
             {
-                UpdateStatus(1, "Accessing <https://dns.service.example>");
+                UpdateStatus(ACTION_PLAYING, "Accessing <https://dns.service.example>");
 
                 using (WebClient cli = new WebClient())
                 {
@@ -32,19 +32,19 @@ namespace LormeRo
                     {
                         MainForm.MyIP = ipAddress.ToString();
 
-                        UpdateStatus(2, string.Format("OK: dns.service.example, your ip is {0}", MainForm.MyIP));
+                        UpdateStatus(ACTION_OK, string.Format("OK: dns.service.example, your ip is {0}", MainForm.MyIP));
 
                         return true;
                     }
                     else
                     {
-                        UpdateStatus(3, "Error response from dns.service.example: " + reply);
+                        UpdateStatus(ACTION_ERROR, "Error response from dns.service.example: " + reply);
                     }
                 }
             }
             catch (Exception ex)
             {
-                UpdateStatus(3, string.Format("Error: dns.service.example -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: dns.service.example -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;

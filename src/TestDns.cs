@@ -19,7 +19,7 @@ namespace LormeRo
         {
             try
             {
-                UpdateStatus(1, string.Format("Resolving <{0}>", HOST));
+                UpdateStatus(ACTION_PLAYING, string.Format("Resolving <{0}>", HOST));
 
                 // Dns.GetHostEntry throws on an unknown name rather than returning null, so the
                 // catch reports that case.
@@ -27,11 +27,11 @@ namespace LormeRo
 
                 if (h == null)
                 {
-                    UpdateStatus(3, "Cannot resolve dns name: host not found");
+                    UpdateStatus(ACTION_ERROR, "Cannot resolve dns name: host not found");
                 }
                 else if (h.AddressList.Length < 1)
                 {
-                    UpdateStatus(3, "Cannot resolve dns name: IP not found");
+                    UpdateStatus(ACTION_ERROR, "Cannot resolve dns name: IP not found");
                 }
                 else
                 {
@@ -41,18 +41,18 @@ namespace LormeRo
                     // check fails. Only the first address is compared.
                     if (ip != HostIP)
                     {
-                        UpdateStatus(3, "Cannot resolve dns name: IP not found");
+                        UpdateStatus(ACTION_ERROR, "Cannot resolve dns name: IP not found");
                     }
                     else
                     {
-                        UpdateStatus(2, string.Format("OK: {0} -> {1}", HOST, ip));
+                        UpdateStatus(ACTION_OK, string.Format("OK: {0} -> {1}", HOST, ip));
                         return true;
                     }
                 }
             }
             catch (Exception ex)
             {
-                UpdateStatus(3, string.Format("Error: {0} -> [{1}] {2}", HOST, ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: {0} -> [{1}] {2}", HOST, ex.GetType().Name, ex.Message));
             }
 
             return false;

@@ -126,7 +126,7 @@ namespace LormeRo
 
                         result[i].Port = port;
 
-                        UpdateStatus(1, string.Format("Accessing event channel <e.gateway.example> on port {0}", port));
+                        UpdateStatus(ACTION_PLAYING, string.Format("Accessing event channel <e.gateway.example> on port {0}", port));
 
                         // Connects to HOST from BaseTest, while the status text names
                         // e.gateway.example.
@@ -153,7 +153,7 @@ namespace LormeRo
                             st.Write(packet, 0, packet.Length);
                             st.Flush();
 
-                            UpdateStatus(1, string.Format("Reading reply from port {0}", port));
+                            UpdateStatus(ACTION_PLAYING, string.Format("Reading reply from port {0}", port));
 
                             // Read message ver
                             int len = ReadAll(st, replyBuffer, 4);
@@ -220,10 +220,11 @@ namespace LormeRo
                     }
                 }
 
-                // Two passes report status 2. One pass reports status 4 but still returns true.
+                // Two passes report ACTION_OK. One pass reports ACTION_WARNING but still returns
+                // true.
                 if (okCount == 2)
                 {
-                    UpdateStatus(2, string.Format("OK: event channel <e.gateway.example> [BOTH Port 110 and Port 505 working]"));
+                    UpdateStatus(ACTION_OK, string.Format("OK: event channel <e.gateway.example> [BOTH Port 110 and Port 505 working]"));
                 }
                 else if (okCount == 1)
                 {
@@ -240,11 +241,11 @@ namespace LormeRo
                         errorResult = result[0];
                     }
 
-                    UpdateStatus(4, string.Format("WARNING: event channel <e.gateway.example> working on port {0} but error on port {1} [{2}]", okResult.Port, errorResult.Port, errorResult.Error));
+                    UpdateStatus(ACTION_WARNING, string.Format("WARNING: event channel <e.gateway.example> working on port {0} but error on port {1} [{2}]", okResult.Port, errorResult.Port, errorResult.Error));
                 }
                 else
                 {
-                    UpdateStatus(3, string.Format("Error: event channel <e.gateway.example> -> Port {0} [error {1}]; Port {2} [error {3}]", result[0].Port, result[0].Error, result[1].Port, result[1].Error));
+                    UpdateStatus(ACTION_ERROR, string.Format("Error: event channel <e.gateway.example> -> Port {0} [error {1}]; Port {2} [error {3}]", result[0].Port, result[0].Error, result[1].Port, result[1].Error));
 
                     return false;
                 }
@@ -253,7 +254,7 @@ namespace LormeRo
             }
             catch (Exception ex)
             {
-                UpdateStatus(3, string.Format("Error: event channel <e.gateway.example> -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: event channel <e.gateway.example> -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;

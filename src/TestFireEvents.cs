@@ -146,7 +146,7 @@ namespace LormeRo
 
                         result[i].Port = port;
 
-                        UpdateStatus(1, string.Format("Accessing event channel <efire.service.example.> on port {0}", port));
+                        UpdateStatus(ACTION_PLAYING, string.Format("Accessing event channel <efire.service.example.> on port {0}", port));
 
                         using (TcpClient cl = new TcpClient("efire.service.example", port))
                         {
@@ -175,7 +175,7 @@ namespace LormeRo
                             st.Write(packet, 0, packet.Length);
                             st.Flush();
 
-                            UpdateStatus(1, string.Format("Reading reply from port {0}", port));
+                            UpdateStatus(ACTION_PLAYING, string.Format("Reading reply from port {0}", port));
 
                             // Read message ver
                             int len = ReadAll(st, replyBuffer, 4);
@@ -245,11 +245,11 @@ namespace LormeRo
                     }
                 }
 
-                // Success for both ports reports status 2. Success for one reports status 4 (a
-                // warning) but Run still returns true.
+                // Success for both ports reports ACTION_OK. Success for one reports ACTION_WARNING
+                // but Run still returns true.
                 if (okCount == 2)
                 {
-                    UpdateStatus(2, string.Format("OK: event channel <efire.service.example> [BOTH Port 110 and Port 505 working]"));
+                    UpdateStatus(ACTION_OK, string.Format("OK: event channel <efire.service.example> [BOTH Port 110 and Port 505 working]"));
                 }
                 else if (okCount == 1)
                 {
@@ -266,12 +266,12 @@ namespace LormeRo
                         errorResult = result[0];
                     }
 
-                    UpdateStatus(4, string.Format("WARNING: event channel <efire.service.example> working on port {0} but error on port {1} [{2}]", okResult.Port, errorResult.Port, errorResult.Error));
+                    UpdateStatus(ACTION_WARNING, string.Format("WARNING: event channel <efire.service.example> working on port {0} but error on port {1} [{2}]", okResult.Port, errorResult.Port, errorResult.Error));
                 }
                 else
                 {
                     // Reached with okCount 0. Both Error fields are set in this case.
-                    UpdateStatus(3, string.Format("Error: event channel <efire.service.example> -> Port {0} [error {1}]; Port {2} [error {3}]", result[0].Port, result[0].Error, result[1].Port, result[1].Error));
+                    UpdateStatus(ACTION_ERROR, string.Format("Error: event channel <efire.service.example> -> Port {0} [error {1}]; Port {2} [error {3}]", result[0].Port, result[0].Error, result[1].Port, result[1].Error));
 
                     return false;
                 }
@@ -281,7 +281,7 @@ namespace LormeRo
             catch (Exception ex)
             {
                 // Catches failures outside the per-port loop, such as cipher setup.
-                UpdateStatus(3, string.Format("Error: event channel <efire.service.example> -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: event channel <efire.service.example> -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;

@@ -64,7 +64,7 @@ namespace LormeRo
 
                         result[i].Port = port;
 
-                        UpdateStatus(1, string.Format("Accessing command channel <m.gateway.example> on port {0}", port));
+                        UpdateStatus(ACTION_PLAYING, string.Format("Accessing command channel <m.gateway.example> on port {0}", port));
 
                         using (TcpClient cl = new TcpClient("m.gateway.example", port))
                         {
@@ -73,7 +73,7 @@ namespace LormeRo
                             st.Write(packet, 0, packet.Length);
                             st.Flush();
 
-                            UpdateStatus(1, string.Format("Reading reply from port {0}", port));
+                            UpdateStatus(ACTION_PLAYING, string.Format("Reading reply from port {0}", port));
 
                             // Read message ver
                             int len = ReadAll(st, replyBuffer, 4);
@@ -129,10 +129,10 @@ namespace LormeRo
                     }
                 }
 
-                // One working port still returns true, with a status 4 warning.
+                // One working port still returns true, with an ACTION_WARNING.
                 if (okCount == 2)
                 {
-                    UpdateStatus(2, string.Format("OK: command channel <m.gateway.example> [BOTH Port 143 and Port 506 working]"));
+                    UpdateStatus(ACTION_OK, string.Format("OK: command channel <m.gateway.example> [BOTH Port 143 and Port 506 working]"));
                 }
                 else if (okCount == 1)
                 {
@@ -149,11 +149,11 @@ namespace LormeRo
                         errorResult = result[0];
                     }
 
-                    UpdateStatus(4, string.Format("WARNING: command channel <m.gateway.example> working on port {0} but error on port {1} [{2}]", okResult.Port, errorResult.Port, errorResult.Error));
+                    UpdateStatus(ACTION_WARNING, string.Format("WARNING: command channel <m.gateway.example> working on port {0} but error on port {1} [{2}]", okResult.Port, errorResult.Port, errorResult.Error));
                 }
                 else
                 {
-                    UpdateStatus(3, string.Format("Error: command channel <m.gateway.example> -> Port {0} [error {1}]; Port {2} [error {3}]", result[0].Port, result[0].Error, result[1].Port, result[1].Error));
+                    UpdateStatus(ACTION_ERROR, string.Format("Error: command channel <m.gateway.example> -> Port {0} [error {1}]; Port {2} [error {3}]", result[0].Port, result[0].Error, result[1].Port, result[1].Error));
 
                     return false;
                 }
@@ -162,7 +162,7 @@ namespace LormeRo
             }
             catch (Exception ex)
             {
-                UpdateStatus(3, string.Format("Error: command channel <m.gateway.example> -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: command channel <m.gateway.example> -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;

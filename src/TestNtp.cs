@@ -20,7 +20,7 @@ namespace LormeRo
         {
             try
             {
-                UpdateStatus(1, "Accessing <pool.ntp.org>");
+                UpdateStatus(ACTION_PLAYING, "Accessing <pool.ntp.org>");
 
                 // Only the first address is used. An IPv6 first entry would not match the
                 // InterNetwork socket below and would throw.
@@ -41,13 +41,13 @@ namespace LormeRo
                     withSocket.Close();
                 }
 
-                UpdateStatus(2, "OK: pool.ntp.org");
+                UpdateStatus(ACTION_OK, "OK: pool.ntp.org");
 
                 return true;
             }
             catch (Exception ex)
             {
-                UpdateStatus(3, string.Format("Error: pool.ntp.org -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: pool.ntp.org -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;

@@ -20,7 +20,7 @@ namespace LormeRo
         {
             try
             {
-                UpdateStatus(1, "Accessing IP check url");
+                UpdateStatus(ACTION_PLAYING, "Accessing IP check url");
 
                 using (WebClient cli = new WebClient())
                 {
@@ -51,7 +51,7 @@ namespace LormeRo
                     // and two info fields.
                     if (lines.Length == 1)
                     {
-                        UpdateStatus(2, string.Format("Your IP ({0}) is not blacklisted", firstLine[2]));
+                        UpdateStatus(ACTION_OK, string.Format("Your IP ({0}) is not blacklisted", firstLine[2]));
 
                         return true;
                     }
@@ -73,15 +73,15 @@ namespace LormeRo
                             info += string.Format("date={0} info={1}:{2}; ", items[0], items[1], items[2]);
                         }
 
-                        // A blacklisted IP reports status 3 and returns false.
-                        UpdateStatus(3, string.Format("Your IP ({0}) is BLACKLISTED. {1}", firstLine[2], info));
+                        // A blacklisted IP reports ACTION_ERROR and returns false.
+                        UpdateStatus(ACTION_ERROR, string.Format("Your IP ({0}) is BLACKLISTED. {1}", firstLine[2], info));
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Network or parse errors report status 4, a warning, but Run still returns false.
-                UpdateStatus(4, string.Format("Error: blacklist check -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                // Network or parse errors report ACTION_WARNING, but Run still returns false.
+                UpdateStatus(ACTION_WARNING, string.Format("Error: blacklist check -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;

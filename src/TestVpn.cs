@@ -129,13 +129,13 @@ namespace LormeRo
         {
             if (!CanRunOpenVPNTest)
             {
-                UpdateStatus(3, "Error: Cannot setup SmartLAN/G VPN test enviroment on this PC");
+                UpdateStatus(ACTION_ERROR, "Error: Cannot setup SmartLAN/G VPN test enviroment on this PC");
                 return false;
             }
 
             try
             {
-                UpdateStatus(1, "Accessing <vpn.gateway.example>");
+                UpdateStatus(ACTION_PLAYING, "Accessing <vpn.gateway.example>");
 
                 // A log left by an earlier run must not be read as this run's.
                 File.Delete(Path.Combine(TempPath, "openvpn.log"));
@@ -170,16 +170,16 @@ namespace LormeRo
                 // secure host name, meaning TLS completed.
                 if (response.Contains("AUTH_FAILED") && response.Contains("secure.gateway.example"))
                 {
-                    UpdateStatus(2, "OK: vpn.gateway.example");
+                    UpdateStatus(ACTION_OK, "OK: vpn.gateway.example");
 
                     return true;
                 }
 
-                UpdateStatus(3, "Error: unrecognized VPN response");
+                UpdateStatus(ACTION_ERROR, "Error: unrecognized VPN response");
             }
             catch (Exception ex)
             {
-                UpdateStatus(3, string.Format("Error: vpn.gateway.example -> [{0}] {1}", ex.GetType().Name, ex.Message));
+                UpdateStatus(ACTION_ERROR, string.Format("Error: vpn.gateway.example -> [{0}] {1}", ex.GetType().Name, ex.Message));
             }
 
             return false;
