@@ -286,7 +286,7 @@ namespace LormeRo
             var tests = this.bFireContext ? this.FireTests : this.IntrusionTests;
             this.InitializeLV(tests);
 
-            var errorCount = 0;
+            var okCount = 0;
             this.OneCompleteRun = false;
             foreach( var t in tests )
             {
@@ -312,14 +312,14 @@ namespace LormeRo
                 // and none was skipped.
                 if( res )
                 {
-                    ++errorCount;
+                    ++okCount;
                 }
             }
             this.OneCompleteRun = true;
 
             this.Stopped();
 
-            if(errorCount == tests.Count)
+            if(okCount == tests.Count)
             {
                 MessageBox.Show("Connectivity test completed with SUCCESS.", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
