@@ -30,15 +30,15 @@ namespace LormeRo
                 // 0x1B means LI 0, version 3, mode 3 (client). The other 47 bytes are zero.
                 msg[0] = 0x1B;
 
-                using (Socket withSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    withSocket.Connect(endpoint);
+                    socket.Connect(endpoint);
                     // Without the 5-second limit, Receive would block forever when UDP is
                     // filtered. A timeout throws SocketException.
-                    withSocket.ReceiveTimeout = 5000;
-                    withSocket.Send(msg);
-                    withSocket.Receive(msg);
-                    withSocket.Close();
+                    socket.ReceiveTimeout = 5000;
+                    socket.Send(msg);
+                    socket.Receive(msg);
+                    socket.Close();
                 }
 
                 UpdateStatus(ACTION_OK, "OK: pool.ntp.org");
