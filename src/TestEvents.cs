@@ -133,10 +133,9 @@ namespace LormeRo
                         using (TcpClient cl = new TcpClient(HOST, port))
                         {
                             // Write message 1
-                            DateTime d = DateTime.UtcNow;
                             // Whole seconds since 2000 UTC, written little-endian into bytes 4–7
                             // of msg1 for each port.
-                            TimeSpan timeSpan = d.Subtract(TALMENEX_EPOCH);
+                            TimeSpan timeSpan = DateTime.UtcNow.Subtract(TALMENEX_EPOCH);
 
                             Array.Copy(BitConverter.GetBytes((uint)timeSpan.TotalSeconds), 0, msg1, 4, 4);
 

@@ -151,10 +151,9 @@ namespace LormeRo
                         using (TcpClient cl = new TcpClient("efire.service.example", port))
                         {
                             // Write message 1
-                            DateTime d = DateTime.UtcNow;
                             // The uint cast truncates to whole seconds. Seconds since 2000 fit in
                             // 32 bits until 2136.
-                            TimeSpan timeSpan = d.Subtract(TALMENEX_EPOCH);
+                            TimeSpan timeSpan = DateTime.UtcNow.Subtract(TALMENEX_EPOCH);
 
                             // Bytes 4–7 of msg1 carry the little-endian seconds, which overwrite
                             // the zeros in the template. msg1 is reused across ports, so each port

@@ -26,9 +26,7 @@ namespace LormeRo
                 {
                     // A random nonce that the server must echo back. A cached or unrelated page
                     // then fails the check.
-                    Random r = new Random();
-                    int k = r.Next();
-                    string sk = k.ToString();
+                    string sk = new Random().Next().ToString();
 
                     string reply = cli.DownloadString(string.Format("https://api.service.example/connectivitytest/ipcheck2?k={0}&h={1}", sk, HOST)).Trim();
 
