@@ -92,7 +92,7 @@ namespace LormeRo
                     unchecked{
                         var c=array[i];
                         // Bytes from space to 127 print as characters. All others print as a dot.
-                        if(c >= (byte)' ' && c <= 127)
+                        if(c >= ' ' && c <= 127)
                         {
                             b.Append(Convert.ToChar(c));
                         }

@@ -84,11 +84,11 @@ namespace LormeRo
                             }
                             else if (replyBuffer[0] != 1)
                             {
-                                throw new Exception(string.Format("Unrecognized response (ver != 1) [{0}]", TestEvents.ToHexString(replyBuffer)));
+                                throw new Exception(string.Format("Unrecognized response (ver != 1) [{0}]", ToHexString(replyBuffer)));
                             }
                             else if (replyBuffer[1] != 133)
                             {
-                                throw new Exception(string.Format("Unrecognized response (type != HS-NACK) [{0}]", TestEvents.ToHexString(replyBuffer)));
+                                throw new Exception(string.Format("Unrecognized response (type != HS-NACK) [{0}]", ToHexString(replyBuffer)));
                             }
 
                             int plen = BitConverter.ToUInt16(replyBuffer, 2);
