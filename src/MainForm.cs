@@ -126,8 +126,8 @@ namespace LormeRo
 
                 this.toolBtnMailReport.Enabled = false;
 
-                // Set here, not only on the worker thread, so a second click before the worker
-                // runs aborts instead of starting another run. A background thread lets the
+                // Set here, before the worker starts, so a second click before the worker runs
+                // aborts instead of starting another run. A background thread lets the
                 // process end when the window closes during a run.
                 this.Running = true;
                 this.TestThread = new Thread(this.Test) { IsBackground = true };
@@ -280,7 +280,6 @@ namespace LormeRo
         /// </summary>
         private void Test()
         {
-            this.Running = true;
             this.LastRunTime = DateTime.Now;
 
             var tests = this.bFireContext ? this.FireTests : this.IntrusionTests;
